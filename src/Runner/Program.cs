@@ -66,7 +66,10 @@ namespace Runner
 
                     object resourceObject = manager.GetObject(fileName);
                     if (resourceObject == null)
+                    {
                         MessageBox.Show(string.Format("No '{0}' found in '{1}'.", fileName, executingAssembly.GetName().Name));
+                        return null;
+                    }
 
                     byte[] data = Decompress((byte[])resourceObject);
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -42,6 +43,20 @@ namespace Runner.Tests
             Assert.Equal("SMath.Viewer", first.GetName().Name);
             Assert.Same(first, Call("Resolver", null, new ResolveEventArgs("SMath.Viewer")));
             Assert.Null(Call("Resolver", null, new ResolveEventArgs("SMath.Viewer.resources, Culture=de")));
+
+            var boxes = new List<Form>();
+            EventHandler answer = (sender, e) =>
+            {
+                if (Application.OpenForms.Count > 0 && !boxes.Contains(Application.OpenForms[0]))
+                {
+                    boxes.Add(Application.OpenForms[0]);
+                    Application.OpenForms[0].Close();
+                }
+            };
+            Application.Idle += answer;
+            Assert.Null(Call("Resolver", null, new ResolveEventArgs("Missing")));
+            Application.Idle -= answer;
+            Assert.Single(boxes);
         }
     }
 }
