@@ -90,12 +90,12 @@ namespace Runner
             MemoryStream outMemoryStream = new System.IO.MemoryStream();
             using (MemoryStream inputStream = new System.IO.MemoryStream(data))
             {
-                using (DeflateStream gzip = new System.IO.Compression.DeflateStream(inputStream, System.IO.Compression.CompressionMode.Decompress, true))
+                using (DeflateStream deflate = new System.IO.Compression.DeflateStream(inputStream, System.IO.Compression.CompressionMode.Decompress, true))
                 {
                     int size = 100;
                     int read;
                     byte[] bytes = new byte[size];
-                    while ((read = gzip.Read(bytes, 0, bytes.Length)) != 0)
+                    while ((read = deflate.Read(bytes, 0, bytes.Length)) != 0)
                     {
                         outMemoryStream.Write(bytes, 0, read);
                     }
