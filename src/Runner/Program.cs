@@ -9,7 +9,7 @@ namespace Runner
 {
 	internal class Program
 	{
-        //dictionary to hold resolved assembly->file mappings
+        //dictionary to hold file->resolved assembly mappings
         private static Dictionary<string, Assembly> assemblies = new Dictionary<string, Assembly>();
 
         //lock object for thread-safe dictionary usage
